@@ -18,6 +18,7 @@ namespace RalreLia
 	    private object lockerForLog = new Object();  
 		private string LogPath = string.Empty;
 
+		private Thread thd = null;
 	
 
 		private System.ComponentModel.IContainer components = null;
@@ -63,7 +64,7 @@ namespace RalreLia
 				// again, so it uses that instance's ProcessName and LogPath.
 				Watcher myWatcher = new Watcher();
 
-				Thread thd = new Thread(new ThreadStart(myWatcher.Watch));
+				thd = new Thread(new ThreadStart(myWatcher.Watch));
 				thd.Start();
 			}
 			catch (Exception ex)
@@ -79,8 +80,7 @@ namespace RalreLia
 		{
 			try
 			{
-			
-
+				thd.Abort();
 			}
 			catch (Exception ex)
 			{
