@@ -19,7 +19,7 @@ namespace RalreLia
 		private string LogPath = string.Empty;
 
 		private Thread thd = null;
-	
+
 
 		private System.ComponentModel.IContainer components = null;
 
@@ -103,15 +103,15 @@ namespace RalreLia
 		{
 			while (true)
 			{
-				try
+				if (ProcessName != null && ProcessName.Trim().Length > 0)
 				{
-					if (ProcessName != null && ProcessName.Trim().Length > 0)
-					{
-						// ProcessName is a comma-separated list, and each name is also the
-						// appSettings key holding that program's path.
-						string[] drs = ProcessName.Trim().Split(',');
+					// ProcessName is a comma-separated list, and each name is also the
+					// appSettings key holding that program's path.
+					string[] drs = ProcessName.Trim().Split(',');
 
-						foreach (string drName in drs)
+					foreach (string drName in drs)
+					{
+						try
 						{
 							if (drName.Trim() != "")
 							{
@@ -125,9 +125,8 @@ namespace RalreLia
 
 									if (_FileName == null || _FileName.Trim() == "")
 									{
-										// Throwing here skips the remaining names for this pass;
-										// the error is logged and every name is checked again
-										// after the sleep.
+										// Throwing here skips only this name; the error is logged
+										// and the other names are still checked in this pass.
 										throw (new Exception("读取配置档失败！错误描述为：没有配置" + drName.Trim() + "属性！"));
 									}
 
@@ -138,17 +137,17 @@ namespace RalreLia
 								}
 							}
 						}
-					}
-					else
-					{
-						// An empty or blank ProcessName ends the watch thread for good, because
-						// nothing restarts it.
-						return;
+						catch (Exception ex)
+						{
+							SaveLog("Watch 出错，错误描述：" + ex.Message.ToString());
+						}
 					}
 				}
-				catch (Exception ex)
+				else
 				{
-					SaveLog("Watch 出错，错误描述：" + ex.Message.ToString());
+					// An empty or blank ProcessName ends the watch thread for good, because
+					// nothing restarts it.
+					return;
 				}
 
 				// Each pass is followed by a one-second pause.
