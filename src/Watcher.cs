@@ -19,7 +19,7 @@ namespace RalreLia
 		private string LogPath = string.Empty;
 
 		private Thread thd = null;
-
+	
 
 		private System.ComponentModel.IContainer components = null;
 
