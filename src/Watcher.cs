@@ -134,6 +134,7 @@ namespace RalreLia
 									Process _Process = new Process();
 									_Process.StartInfo.FileName = _FileName;
 									_Process.Start();
+									_Process.Dispose();
 								}
 							}
 						}
