@@ -107,27 +107,27 @@ namespace RalreLia
 				{
 					// ProcessName is a comma-separated list, and each name is also the
 					// appSettings key holding that program's path.
-					string[] drs = ProcessName.Trim().Split(',');
+					string[] names = ProcessName.Trim().Split(',');
 
-					foreach (string drName in drs)
+					foreach (string name in names)
 					{
 						try
 						{
-							if (drName.Trim() != "")
+							if (name.Trim() != "")
 							{
 								//查看进程是否已经在运行?
-								Process[] ps =Process.GetProcessesByName(drName.Trim());
+								Process[] ps =Process.GetProcessesByName(name.Trim());
 
 								//如果没有运行，则启动服务
 								if (ps.Length == 0)
 								{
-									string _FileName = ConfigurationManager.AppSettings[drName.Trim()];
+									string _FileName = ConfigurationManager.AppSettings[name.Trim()];
 
 									if (_FileName == null || _FileName.Trim() == "")
 									{
 										// Throwing here skips only this name; the error is logged
 										// and the other names are still checked in this pass.
-										throw (new Exception("读取配置档失败！错误描述为：没有配置" + drName.Trim() + "属性！"));
+										throw (new Exception("读取配置档失败！错误描述为：没有配置" + name.Trim() + "属性！"));
 									}
 
 									//启动进程
