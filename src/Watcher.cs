@@ -44,7 +44,7 @@ namespace RalreLia
 			}
 			catch (Exception ex)
 			{
-				this.SaveLog("读取配置档失败！错误描述为：" + ex.Message.ToString());
+				this.SaveLog("读取配置档失败！错误描述为：" + ex.Message);
 
 			}
 		}
@@ -69,7 +69,7 @@ namespace RalreLia
 			}
 			catch (Exception ex)
 			{
-				EventLog.WriteEntry("OnStart 出错，错误描述：" + ex.Message.ToString());
+				EventLog.WriteEntry("OnStart 出错，错误描述：" + ex.Message);
 			}
 		}
 
@@ -84,7 +84,7 @@ namespace RalreLia
 			}
 			catch (Exception ex)
 			{
-				EventLog.WriteEntry("OnStop 出错，错误描述：" + ex.Message.ToString());
+				EventLog.WriteEntry("OnStop 出错，错误描述：" + ex.Message);
 
 			}
 		}
@@ -140,7 +140,7 @@ namespace RalreLia
 						}
 						catch (Exception ex)
 						{
-							SaveLog("Watch 出错，错误描述：" + ex.Message.ToString());
+							SaveLog("Watch 出错，错误描述：" + ex.Message);
 						}
 					}
 				}
